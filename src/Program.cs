@@ -149,8 +149,8 @@ internal class Config : Form {
                 string comment = "";
                 string rest = t.Substring(eq + 1).Trim();
                 // A trailing "#" comment from the original line is re-attached after the new
-                // value.
-                int h = rest.IndexOf('#');
+                // value, from where StripComment ends the value: a "#" inside quotes is not one.
+                int h = rest.IndexOf('#', StripComment(rest).Length);
                 if (h >= 0) comment = " " + rest.Substring(h).TrimEnd();
                 output.Add(key + " = " + val + comment);
                 written.Add(key);
