@@ -61,7 +61,7 @@ internal class Config : Form {
         lbl("Show FPS", y); check("show_fps", Get("show_fps", "false") == "true", y); y += 30;
 
         Button save = new Button { Text = "Save", Left = 215, Top = y + 12, Width = 100 };
-        save.Click += (s, e) => { Save(); Close(); };
+        save.Click += (s, e) => { if (Save()) Close(); };
         Controls.Add(save);
         Button cancel = new Button { Text = "Cancel", Left = 325, Top = y + 12, Width = 90 };
         cancel.Click += (s, e) => Close();
@@ -95,6 +95,10 @@ internal class Config : Form {
         }
         return s;
     }
+    static string Quote(string item) {
+        // TOML strings are written in quotes; the "true" and "false" items are booleans.
+        return item == "true" || item == "false" ? item : "\"" + item + "\"";
+    }
     Label lbl(string text, int y) {
         var l = new Label { Text = text, Left = 20, Top = y + 3, Width = 190 };
         Controls.Add(l);
@@ -103,12 +107,14 @@ internal class Config : Form {
     ComboBox combo(string key, string[] items, string current, int y) {
         var c = new ComboBox { Left = 215, Top = y, Width = 200, DropDownStyle = ComboBoxStyle.DropDownList };
         c.Items.AddRange(items);
+        // A quoted TOML string is matched without its quotes.
+        current = current.Trim('"');
         c.SelectedItem = items.Contains(current) ? current : items[0];
         Controls.Add(c);
         // Every control seeds its key at creation, so Save writes every field, including unchanged
         // ones. An unknown stored value is replaced by the first item.
-        values[key] = c.SelectedItem.ToString();
-        c.SelectedIndexChanged += (s, e) => values[key] = c.SelectedItem.ToString();
+        values[key] = Quote(c.SelectedItem.ToString());
+        c.SelectedIndexChanged += (s, e) => values[key] = Quote(c.SelectedItem.ToString());
         return c;
     }
     NumericUpDown num(string key, int val, int min, int max, int y) {
@@ -128,11 +134,11 @@ internal class Config : Form {
         return c;
     }
 
-    void Save() {
+    bool Save() {
         // Checked again because the game may have been started while this dialog was open.
         if (ProcessRunning("sh4.exe")) {
             MessageBox.Show("Close sh4.exe before saving settings.\nThe game reads settings.toml only at launch, and its in-game menu would overwrite these changes.", "Silent Hill 4", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return;
+            return false;
         }
         var output = new List<string>();
         var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -173,6 +179,7 @@ internal class Config : Form {
         File.Copy(tmp, path, true);
         File.Delete(tmp);
         MessageBox.Show("Saved settings.toml.\nStart sh4.exe to apply.", "Silent Hill 4", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        return true;
     }
 
     int FindInsertionPoint() {

@@ -11,8 +11,8 @@ public class ConfigTests {
     static readonly string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.toml");
     // Every key at its default, in the order Save inserts missing keys.
     const string Defaults = "show_fps = false\r\nworld_textures = true\r\nsharp_2d = true\r\nanisotropic_filtering = 8\r\n" +
-        "renderer = d3d12\r\ncrt = 0\r\nsharpen = 0\r\nsmaa = true\r\nfxaa = false\r\nmsaa = msaa4\r\nfps_cap = 30\r\n" +
-        "render_percent = 100\r\naspect = auto\r\ndisplay_mode = borderless\r\n";
+        "renderer = \"d3d12\"\r\ncrt = 0\r\nsharpen = 0\r\nsmaa = true\r\nfxaa = false\r\nmsaa = \"msaa4\"\r\nfps_cap = 30\r\n" +
+        "render_percent = 100\r\naspect = \"auto\"\r\ndisplay_mode = \"borderless\"\r\n";
     int boxes;
 
     static Form Open(string text) {
@@ -34,7 +34,7 @@ public class ConfigTests {
 
     [Fact]
     public void OpenShowsTopLevelValues() {
-        var f = Open("fps_cap = 500\nsharp_2d = True\nmsaa = msaa2\n[quality]\nmsaa = msaa8\n");
+        var f = Open("fps_cap = 500\nsharp_2d = True\nmsaa = \"msaa2\"\n[quality]\nmsaa = msaa8\n");
         Assert.Equal(240, Ctl<NumericUpDown>(f, 3).Value);
         Assert.Equal("msaa2", Ctl<ComboBox>(f, 4).SelectedItem);
         Assert.False(Ctl<CheckBox>(f, 11).Checked);
@@ -47,8 +47,8 @@ public class ConfigTests {
         Ctl<NumericUpDown>(f, 3).Value = 120;
         Ctl<ComboBox>(f, 4).SelectedItem = "msaa8";
         Press(f, "Save");
-        string missing = Defaults.Replace("msaa = msaa4\r\nfps_cap = 30\r\n", "");
-        var expected = Encoding.UTF8.GetBytes("# top\r\nfps_cap = 120 # cap\r\nname = \"a#b\" # keep\r\nmsaa = msaa8\r\n" + missing + "[quality]\r\nmsaa = off\r\n");
+        string missing = Defaults.Replace("msaa = \"msaa4\"\r\nfps_cap = 30\r\n", "");
+        var expected = Encoding.UTF8.GetBytes("# top\r\nfps_cap = 120 # cap\r\nname = \"a#b\" # keep\r\nmsaa = \"msaa8\"\r\n" + missing + "[quality]\r\nmsaa = off\r\n");
         Assert.Equal(expected, File.ReadAllBytes(path));
         Press(Open(Encoding.UTF8.GetString(expected)), "Save");
         Assert.Equal(expected, File.ReadAllBytes(path));
@@ -82,8 +82,10 @@ public class ConfigTests {
             for (int i = 0; i < 100 && Process.GetProcessesByName("sh4").Length == 0; i++) System.Threading.Thread.Sleep(50);
             Press(f, "Save");
             Assert.Equal(1, boxes);
+            Assert.False(f.IsDisposed);
             Assert.Equal("fps_cap = 60\n", File.ReadAllText(path));
         } finally {
+            f.Close();
             Process.GetProcessById(game).Kill();
             sh.WaitForExit();
         }
