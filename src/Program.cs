@@ -24,15 +24,15 @@ internal class Config : Form {
         // With no file, lines stays empty, the defaults are shown, and Save writes every key into
         // a new file.
         if (File.Exists(path)) {
-            bool inQuality = false;
+            bool inSection = false;
             foreach (string raw in File.ReadAllLines(path)) {
                 lines.Add(raw);
                 string l = raw.Trim();
                 // Any line starting with "[" ends key parsing for the rest of the file, so only
                 // top-level keys before the first section header are loaded. Everything from that
                 // header on is kept in lines and written back untouched.
-                if (l.StartsWith("[")) { inQuality = true; continue; }
-                if (inQuality || l.Length == 0 || l[0] == '#') continue;
+                if (l.StartsWith("[")) { inSection = true; continue; }
+                if (inSection || l.Length == 0 || l[0] == '#') continue;
                 int eq = l.IndexOf('=');
                 if (eq < 0) continue;
                 string key = l.Substring(0, eq).Trim();
@@ -142,13 +142,13 @@ internal class Config : Form {
         }
         var output = new List<string>();
         var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        bool inQuality = false;
+        bool inSection = false;
         foreach (string raw in lines) {
             string t = raw.Trim();
-            if (t.StartsWith("[")) { inQuality = true; output.Add(raw); continue; }
+            if (t.StartsWith("[")) { inSection = true; output.Add(raw); continue; }
             if (t.Length == 0 || t[0] == '#') { output.Add(raw); continue; }
             int eq = t.IndexOf('=');
-            if (eq < 0 || inQuality) { output.Add(raw); continue; }
+            if (eq < 0 || inSection) { output.Add(raw); continue; }
             string key = t.Substring(0, eq).Trim();
             string val;
             if (values.TryGetValue(key, out val)) {
